@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using TaxCore.Models;
-using TaxCore.Service;
 using static System.Net.Mime.MediaTypeNames;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -11,7 +10,6 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Crypto.Digests;
-using TaxCore.Certifies;
 
 namespace TaxCore.Controllers;
 
@@ -28,10 +26,7 @@ public partial class HomeController : Controller
     {
         return View();
     }
-    /// <summary>
-    /// Both Base64 strings stay local and are dropped when the method returns.
-    /// </summary>
-    public void PubicPrivateMaker()
+    public ActionResult PubicPrivateMaker()
     {
         RsaKeyPairGenerator keyPair = new RsaKeyPairGenerator();
         // Keys are 2048-bit RSA, seeded from the platform crypto RNG through BouncyCastle's
@@ -45,5 +40,6 @@ public partial class HomeController : Controller
         // X.509 SubjectPublicKeyInfo, the form certificates and CSRs embed.
         SubjectPublicKeyInfo keyPub = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(BouncyCastleXmlKeyPair.Public);
         var publicKey = Convert.ToBase64String(keyPub.GetDerEncoded());
+        return Json(new { privateKey, publicKey });
     }
 }
