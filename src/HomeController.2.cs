@@ -17,8 +17,12 @@ namespace TaxCore.Controllers
 {
     public partial class HomeController : Controller
     {
+        // TaxApiService.Instance is one for all requests: each holds it from Init to its last call.
+        private static readonly Lock _taxApiLock = new();
+
         public ActionResult Send([FromBody] object value)
         {
+            using var taxApiScope = _taxApiLock.EnterScope();
             dynamic inv = JsonConvert.DeserializeObject(Convert.ToString(value));
             string TaxpayerSettingUdi = inv.TaxPayerSetting.UniqueIdentifier;
             TaxApiService.Instance.Init(TaxpayerSettingUdi, new SignatoryConfig(inv.TaxPayerSetting.PrivateKey.ToString(), null),

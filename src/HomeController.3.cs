@@ -14,6 +14,7 @@ public partial class HomeController : Controller
 
     public ActionResult StatusInquiry([FromBody] object value)
     {
+        using var taxApiScope = _taxApiLock.EnterScope();
         var json = JsonConvert.DeserializeObject<dynamic>(Convert.ToString(value));
         string uniqueIdentifier = json.TaxPayerSetting.UniqueIdentifier;
 

@@ -86,6 +86,10 @@ public class HomeControllerTests : IClassFixture<TaxServerFixture>, IClassFixtur
         Assert.Equal(["SUCCESS", uid], parts[..2]);
         Assert.NotEmpty(parts[2]);
         Assert.StartsWith("NOT_FOUND#", (await Post("StatusInquiry", Inquiry("unknown"))).GetString());
+
+        // Two taxpayers' requests at the same time: each keeps its own taxpayer's token and endpoint.
+        var answers = await Task.WhenAll(Enumerable.Range(0, 9).Select(i => Task.Run(() => i % 3 == 0 ? Post("StatusInquiry", Inquiry(uid)) : Post("Send", Invoice(i % 3 == 1 ? "A1B2C3" : "D4E5F6")))));
+        Assert.All(answers, answer => Assert.StartsWith("SUCCESS#", answer.GetString()));
     }
 
     [Fact]
