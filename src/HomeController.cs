@@ -28,17 +28,17 @@ public partial class HomeController : Controller
     }
     public ActionResult PubicPrivateMaker()
     {
-        RsaKeyPairGenerator keyPair = new RsaKeyPairGenerator();
+        RsaKeyPairGenerator keyPairGenerator = new RsaKeyPairGenerator();
         // Keys are 2048-bit RSA, seeded from the platform crypto RNG through BouncyCastle's
         // SecureRandom.
-        keyPair.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), 2048));
-        AsymmetricCipherKeyPair BouncyCastleXmlKeyPair = keyPair.GenerateKeyPair();
-        PrivateKeyInfo key = PrivateKeyInfoFactory.CreatePrivateKeyInfo(BouncyCastleXmlKeyPair.Private);
+        keyPairGenerator.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), 2048));
+        AsymmetricCipherKeyPair keyPair = keyPairGenerator.GenerateKeyPair();
+        PrivateKeyInfo key = PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private);
         // PKCS#8 PrivateKeyInfo DER encoded as Base64; InsertLineBreaks wraps the text every 76
         // characters, while the public key below stays on one line.
         var privateKey = Convert.ToBase64String(key.GetDerEncoded(), Base64FormattingOptions.InsertLineBreaks);
         // X.509 SubjectPublicKeyInfo, the form certificates and CSRs embed.
-        SubjectPublicKeyInfo keyPub = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(BouncyCastleXmlKeyPair.Public);
+        SubjectPublicKeyInfo keyPub = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keyPair.Public);
         var publicKey = Convert.ToBase64String(keyPub.GetDerEncoded());
         return Json(new { privateKey, publicKey });
     }
