@@ -25,11 +25,10 @@ public partial class HomeController : Controller
         TaxApiService.Instance.TaxApis.GetServerInformation();
         var tokenModel = TaxApiService.Instance.TaxApis.RequestToken();
 
-        var myName = Convert.ToString(json.Uid);
-        var whichTaxOffice = Convert.ToString(json.TaxPayerSetting.UniqueIdentifier);
+        var uid = Convert.ToString(json.Uid);
 
-        UidAndFiscalId x = new UidAndFiscalId(myName, whichTaxOffice);
-        var list = TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(new List<UidAndFiscalId> { x });
+        UidAndFiscalId uidAndFiscalId = new UidAndFiscalId(uid, uniqueIdentifier);
+        var list = TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(new List<UidAndFiscalId> { uidAndFiscalId });
 
         var result = $"{list[0].Status}#{list[0].Uid}#{list[0].ReferenceNumber}#{list[0].Data}";
 
