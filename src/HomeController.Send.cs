@@ -24,8 +24,8 @@ namespace TaxCore.Controllers
         {
             using var taxApiScope = _taxApiLock.EnterScope();
             dynamic inv = JsonConvert.DeserializeObject(Convert.ToString(value));
-            string TaxpayerSettingUdi = inv.TaxPayerSetting.UniqueIdentifier;
-            TaxApiService.Instance.Init(TaxpayerSettingUdi, new SignatoryConfig(inv.TaxPayerSetting.PrivateKey.ToString(), null),
+            string uniqueIdentifier = inv.TaxPayerSetting.UniqueIdentifier;
+            TaxApiService.Instance.Init(uniqueIdentifier, new SignatoryConfig(inv.TaxPayerSetting.PrivateKey.ToString(), null),
                     new NormalProperties(ClientType.SELF_TSP, ""), (inv.TaxPayerSetting.SiteAddress.ToString() + "/req/api/"));
             TaxApiService.Instance.TaxApis.GetServerInformation();
             TokenModel taxToken = TaxApiService.Instance.TaxApis.RequestToken();
@@ -59,7 +59,7 @@ namespace TaxCore.Controllers
             dateTimeOffset = new DateTimeOffset(gregorianDate);
             long indatim = dateTimeOffset.ToUnixTimeMilliseconds();
 
-            var TaxIdGenerate = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(TaxpayerSettingUdi, randomNumber, gregorianDate);
+            var taxId = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(uniqueIdentifier, randomNumber, gregorianDate);
 
             InvoiceHeaderDto updatedInv = new InvoiceHeaderDto()
             {
@@ -71,7 +71,7 @@ namespace TaxCore.Controllers
                 Ins = inv.SubjectOfBill,
                 Indatim = Convert.ToInt64((indatim)),
                 Indati2m = Convert.ToInt64(millisecondsSinceEpoch),
-                Taxid = TaxIdGenerate.ToString(),
+                Taxid = taxId.ToString(),
 
                 Tins = inv.EconomicSeller.ToString(),
                 Tprdis = Convert.ToDecimal(inv.TotalAmountBeforeDeductionDiscount.ToString()),
@@ -146,10 +146,10 @@ namespace TaxCore.Controllers
             PacketResponse packetResponse = sendResponse.Body.Result.First();
 
             string uid = packetResponse.Uid;
-            UidAndFiscalId uidAndFiscalId = new UidAndFiscalId(uid, TaxpayerSettingUdi);
+            UidAndFiscalId uidAndFiscalId = new UidAndFiscalId(uid, uniqueIdentifier);
             List<InquiryResultModel> inquiryResults = TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(new List<UidAndFiscalId>() { uidAndFiscalId });
                         
-            string result = inquiryResults[0].Status + "#" + (inquiryResults[0].Uid == null ? uid : inquiryResults[0].Uid) + "#" + inquiryResults[0].ReferenceNumber + "#" + inquiryResults[0].Data?.ToString() + "#" + TaxIdGenerate;
+            string result = inquiryResults[0].Status + "#" + (inquiryResults[0].Uid == null ? uid : inquiryResults[0].Uid) + "#" + inquiryResults[0].ReferenceNumber + "#" + inquiryResults[0].Data?.ToString() + "#" + taxId;
             return Json(result);
         }
     }
