@@ -61,7 +61,7 @@ namespace TaxCore.Controllers
 
             var taxId = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(uniqueIdentifier, randomNumber, gregorianDate);
 
-            InvoiceHeaderDto updatedInv = new InvoiceHeaderDto()
+            InvoiceHeaderDto header = new InvoiceHeaderDto()
             {
                 Inty = Convert.ToInt32(inv.BillType),
                 Inp = inv.InvoiceTemplate,
@@ -69,9 +69,9 @@ namespace TaxCore.Controllers
 
                 //nullable int
                 Ins = inv.SubjectOfBill,
-                Indatim = Convert.ToInt64((indatim)),
-                Indati2m = Convert.ToInt64(millisecondsSinceEpoch),
-                Taxid = taxId.ToString(),
+                Indatim = indatim,
+                Indati2m = millisecondsSinceEpoch,
+                Taxid = taxId,
 
                 Tins = inv.EconomicSeller.ToString(),
                 Tprdis = Convert.ToDecimal(inv.TotalAmountBeforeDeductionDiscount.ToString()),
@@ -93,7 +93,7 @@ namespace TaxCore.Controllers
             
             if (inv.ReferenceTaxId.ToString() != "")
             {
-                updatedInv.Irtaxid = inv.ReferenceTaxId.ToString();
+                header.Irtaxid = inv.ReferenceTaxId.ToString();
             }
 
 
@@ -118,11 +118,6 @@ namespace TaxCore.Controllers
                 invoiceBodyList.Add(invoiceBody);                
             }
 
-            var header = updatedInv;
-            var body = invoiceBodyList;
-
-
-
             PaymentDto payment = new PaymentDto()
             {
                 Iinn = null,
@@ -135,7 +130,7 @@ namespace TaxCore.Controllers
                 {
                     new InvoiceDto()
                     {
-                        Body = body,
+                        Body = invoiceBodyList,
                         Header = header,
                         Payments = new List<PaymentDto>() { payment }
                     }
